@@ -78,6 +78,10 @@ namespace MixSwitch {
 		}
 	}
 
+	internal interface IPreparedSound : IDisposable {
+		void Play();
+	}
+
 	internal sealed class PreparedSound : IPreparedSound, IDisposable {
 		private readonly MemoryStream stream; private readonly SoundPlayer player;
 		public PreparedSound(byte[] wave) {
