@@ -71,7 +71,7 @@ namespace MixSwitch {
    var direct=new Recorder();
    var actions=new[]{Key(32,true),Key(32,false),Key(37,true),Key(37,false)};
    foreach(var action in actions)direct.Delivery.Replay(action);
-   check("replay retains every down up scan code and extended flag with pacing",direct.Paced&&direct.Events.Select(e=>e.Key).SequenceEqual(actions.Select(e=>e.Key))&&direct.Events.All(e=>e.Scan==30)&&direct.Events.Select(e=>e.Flags).SequenceEqual(new uint[]{0,2,1,3}),"");
+   check("replay retains every down up scan code and extended flag with pacing",direct.Paced&&direct.Events.Select(e=>e.Key).SequenceEqual(actions.Select(e=>(ushort)e.Key))&&direct.Events.All(e=>e.Scan==30)&&direct.Events.Select(e=>e.Flags).SequenceEqual(new uint[]{0,2,1,3}),"");
    var refusedReplay=new Recorder();
    refusedReplay.Delivery.Replay(Key(65,true));
    refusedReplay.Reject=true;
