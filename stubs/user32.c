@@ -208,10 +208,15 @@ static void copy(void) {
 static void paste(void) {
     static char utf8[sizeof text / 2 * 3 + 1];
     static WCHAR pasted[sizeof text / 2];
-    FILE *p = popen("timeout 2 xclip -selection clipboard -o 2>/dev/null", "r");
-    if (!p) return;
-    size_t n = fread(utf8, 1, sizeof utf8 - 1, p);
-    pclose(p);
+    size_t n = 0;
+    /* The program's new clipboard ownership may not have reached the X server yet: ask again shortly. */
+    for (int tries = 0; tries < 10; tries++) {
+        FILE *p = popen("timeout 2 xclip -selection clipboard -o 2>/dev/null", "r");
+        if (!p) return;
+        n = fread(utf8, 1, sizeof utf8 - 1, p);
+        if (pclose(p) == 0) break;
+        usleep(50000);
+    }
     utf8[n] = 0;
     insert(pasted, from_utf8(utf8, n, pasted, sizeof pasted / sizeof *pasted));
 }

@@ -4,8 +4,8 @@ using System.Text;
 
 namespace MixSwitch {
     internal enum VK : byte {
-        BACK = 0x08, TAB = 0x09, RETURN = 0x0D, SHIFT = 0x10, CONTROL = 0x11, MENU = 0x12, PAUSE = 0x13, CAPITAL = 0x14,
-        SPACE = 0x20, LWIN = 0x5B, RWIN = 0x5C, APPS = 0x5D, SCROLL = 0x91,
+        BACK = 0x08, SHIFT = 0x10, CONTROL = 0x11, MENU = 0x12, PAUSE = 0x13, CAPITAL = 0x14,
+        LWIN = 0x5B, RWIN = 0x5C, APPS = 0x5D, SCROLL = 0x91,
         LSHIFT = 0xA0, RSHIFT = 0xA1, LCONTROL = 0xA2, RCONTROL = 0xA3, LMENU = 0xA4, RMENU = 0xA5
     }
 
@@ -23,7 +23,7 @@ namespace MixSwitch {
     internal static class LiveNative {
         public const int WH_KEYBOARD_LL = 13, GWL_STYLE = -16, ES_PASSWORD = 0x0020, TokenIntegrityLevel = 25;
         public const uint INPUT_KEYBOARD = 1, KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002, KEYEVENTF_UNICODE = 0x0004;
-        public const uint LLKHF_EXTENDED = 0x01, LLKHF_INJECTED = 0x10, LLKHF_UP = 0x80;
+        public const uint LLKHF_EXTENDED = 0x01, LLKHF_INJECTED = 0x10;
         public const uint WM_QUIT = 0x0012, WM_APP = 0x8000, PM_REMOVE = 0x0001, QS_ALLINPUT = 0x04FF;
         public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000, TOKEN_QUERY = 0x0008;
 
