@@ -56,6 +56,7 @@ namespace MixSwitch {
     // is read again only when the field or its layout changes, the exclusions list every time.
     internal sealed class FocusGuard {
         private readonly ProcessExclusions exclusions;
+        private readonly int integrity = Integrity((uint)Process.GetCurrentProcess().Id);
         private InputContext cached;
         public FocusGuard(ProcessExclusions exclusions) { this.exclusions = exclusions; }
 
@@ -67,7 +68,7 @@ namespace MixSwitch {
             if (cached == null || !cached.SameTarget(now)) {
                 now.ProcessName = ProcessName(now.Process);
                 bool password = (LiveNative.GetWindowLong(now.Focus, LiveNative.GWL_STYLE) & LiveNative.ES_PASSWORD) != 0;
-                now.Safe = InputPolicy.Allowed(now.ProcessName != null, password, Integrity(now.Process) > Integrity((uint)Process.GetCurrentProcess().Id), now.Language);
+                now.Safe = InputPolicy.Allowed(now.ProcessName != null, password, Integrity(now.Process) > integrity, now.Language);
                 cached = now;
             }
             return AllowsCached(cached, now, exclusions) ? cached : null;
