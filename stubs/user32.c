@@ -24,6 +24,7 @@ typedef struct { DWORD type, pad; WORD wVk, wScan; DWORD dwFlags, time; ULONG_PT
 #define WINDOW ((HWND)(uintptr_t)0x10010)
 #define FIELD ((HWND)(uintptr_t)0x10020)
 #define HOOK ((HHOOK)(uintptr_t)0x4001)
+#define MOUSE_HOOK ((HHOOK)(uintptr_t)0x4002)
 #define FIELD_THREAD 0x7FFF0001u
 #define RU ((HKL)(uintptr_t)0x04190419)
 #define EN ((HKL)(uintptr_t)0x04090409)
@@ -65,7 +66,7 @@ static uint8_t held[256], caps;
 static WCHAR text[1 << 16];
 static int length, selected, password;
 static DWORD sequence = 1;
-static HOOKPROC hook;
+static HOOKPROC hook, mouse;
 static DWORD hook_thread;
 static struct { DWORD thread; MSG m; } queue[256];
 static int queued;
@@ -306,6 +307,15 @@ static void item(const char *name) {
         for (int i = 0; i < nlayouts; i++) if (layouts[i] == wanted) layout = wanted;
     }
     else if (strcmp(name, "password") == 0) password = 1;
+    else if (strcmp(name, "click") == 0 && mouse) {
+        /* A left click in the field: WM_LBUTTONDOWN and WM_LBUTTONUP through the mouse hook. */
+        struct { LONG x, y; DWORD data, flags, time; ULONG_PTR extra; } m = { 0 };
+        HOOKPROC proc = mouse;
+        pthread_mutex_unlock(&mu);
+        proc(0, 0x201, (LPARAM)&m);
+        proc(0, 0x202, (LPARAM)&m);
+        pthread_mutex_lock(&mu);
+    }
     else if (strcmp(name, "Pause") == 0) press(VK_PAUSE, 0);
     else if (strcmp(name, "Shift+Pause") == 0) press(VK_PAUSE, 1);
     else if (strcmp(name, "ScrollLock") == 0) press(VK_SCROLL, 0);
@@ -359,6 +369,7 @@ static void wait_until(long when) {
 }
 
 HHOOK SetWindowsHookEx(int id, HOOKPROC proc, void *module, DWORD thread) {
+    if (id == 14) { mouse = proc; return MOUSE_HOOK; }
     if (id != 13) return NULL;
     pthread_mutex_lock(&mu);
     hook = proc;
@@ -382,8 +393,9 @@ HHOOK SetWindowsHookEx(int id, HOOKPROC proc, void *module, DWORD thread) {
 BOOL UnhookWindowsHookEx(HHOOK h) {
     pthread_mutex_lock(&mu);
     if (h == HOOK) hook = NULL;
+    if (h == MOUSE_HOOK) mouse = NULL;
     pthread_mutex_unlock(&mu);
-    return h == HOOK;
+    return h == HOOK || h == MOUSE_HOOK;
 }
 LRESULT CallNextHookEx(HHOOK h, int code, WPARAM message, LPARAM data) { return 0; }
 

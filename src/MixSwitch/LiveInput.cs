@@ -19,12 +19,12 @@ namespace MixSwitch {
         private readonly HotkeyBinding binding = new HotkeyBinding();
         private readonly InputGate gate = new InputGate();
         private readonly Queue<Action> work = new Queue<Action>();
-        private readonly LiveNative.HookProc proc;
+        private readonly LiveNative.HookProc proc, mouseProc;
         private readonly Thread thread;
         private readonly ManualResetEvent started = new ManualResetEvent(false);
         private volatile bool enabled, pair = true;
         private uint threadId;
-        private IntPtr hook;
+        private IntPtr hook, mouseHook;
         private UndoState undo;
 
         public LiveInput(Engine engine, Settings settings, bool acceptInjected, OwnWords own, DebugLog debug, SelectionLog selectionLog, ProcessExclusions exclusions) {
@@ -34,6 +34,7 @@ namespace MixSwitch {
             guard = new FocusGuard(exclusions);
             tracker = new WordTracker(engine);
             proc = Hook;
+            mouseProc = Mouse;
             thread = new Thread(Loop) { IsBackground = true, Name = "MixSwitch input" };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -47,7 +48,9 @@ namespace MixSwitch {
 
         private void Loop() {
             threadId = LiveNative.GetCurrentThreadId();
-            hook = LiveNative.SetWindowsHookEx(LiveNative.WH_KEYBOARD_LL, proc, Marshal.GetHINSTANCE(typeof(LiveInput).Module), 0);
+            IntPtr module = Marshal.GetHINSTANCE(typeof(LiveInput).Module);
+            hook = LiveNative.SetWindowsHookEx(LiveNative.WH_KEYBOARD_LL, proc, module, 0);
+            mouseHook = LiveNative.SetWindowsHookEx(LiveNative.WH_MOUSE_LL, mouseProc, module, 0);
             started.Set();
             LiveNative.Message message;
             while (LiveNative.GetMessage(out message, IntPtr.Zero, 0, 0) > 0) {
@@ -56,12 +59,20 @@ namespace MixSwitch {
                 while (work.Count > 0) work.Dequeue()();
             }
             LiveNative.UnhookWindowsHookEx(hook);
+            LiveNative.UnhookWindowsHookEx(mouseHook);
         }
 
         private IntPtr Hook(int code, IntPtr message, IntPtr data) {
             if (code >= 0 && Swallow((uint)message.ToInt64(), (LiveNative.KeyboardHook)Marshal.PtrToStructure(data, typeof(LiveNative.KeyboardHook))))
                 return new IntPtr(1);
             return LiveNative.CallNextHookEx(hook, code, message, data);
+        }
+
+        // A click may move the caret: the word being typed and the last correction no longer apply.
+        private IntPtr Mouse(int code, IntPtr message, IntPtr data) {
+            uint id = (uint)message.ToInt64();
+            if (code >= 0 && (id == LiveNative.WM_LBUTTONDOWN || id == LiveNative.WM_RBUTTONDOWN || id == LiveNative.WM_MBUTTONDOWN)) { tracker.Reset(); undo = null; }
+            return LiveNative.CallNextHookEx(mouseHook, code, message, data);
         }
 
         private static bool Down(VK key) { return LiveNative.GetAsyncKeyState((int)key) < 0; }

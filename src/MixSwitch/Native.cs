@@ -21,10 +21,10 @@ namespace MixSwitch {
 
     // Input, focus, hook and message declarations used by live input.
     internal static class LiveNative {
-        public const int WH_KEYBOARD_LL = 13, GWL_STYLE = -16, ES_PASSWORD = 0x0020, TokenIntegrityLevel = 25;
+        public const int WH_KEYBOARD_LL = 13, WH_MOUSE_LL = 14, GWL_STYLE = -16, ES_PASSWORD = 0x0020, TokenIntegrityLevel = 25;
         public const uint INPUT_KEYBOARD = 1, KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002, KEYEVENTF_UNICODE = 0x0004;
         public const uint LLKHF_EXTENDED = 0x01, LLKHF_INJECTED = 0x10;
-        public const uint WM_QUIT = 0x0012, WM_APP = 0x8000, PM_REMOVE = 0x0001, QS_ALLINPUT = 0x04FF;
+        public const uint WM_LBUTTONDOWN = 0x0201, WM_RBUTTONDOWN = 0x0204, WM_MBUTTONDOWN = 0x0207, WM_QUIT = 0x0012, WM_APP = 0x8000, PM_REMOVE = 0x0001, QS_ALLINPUT = 0x04FF;
         public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000, TOKEN_QUERY = 0x0008;
 
         // INPUT with its keyboard member; Type fills the pointer-sized slot before the union and
