@@ -23,6 +23,7 @@ typedef struct { DWORD type, pad; WORD wVk, wScan; DWORD dwFlags, time; ULONG_PT
 
 #define WINDOW ((HWND)(uintptr_t)0x10010)
 #define FIELD ((HWND)(uintptr_t)0x10020)
+#define SECOND_FIELD ((HWND)(uintptr_t)0x10030)
 #define HOOK ((HHOOK)(uintptr_t)0x4001)
 #define MOUSE_HOOK ((HHOOK)(uintptr_t)0x4002)
 #define FIELD_THREAD 0x7FFF0001u
@@ -65,6 +66,7 @@ static int nlayouts;
 static uint8_t held[256], caps;
 static WCHAR text[1 << 16];
 static int length, selected, password;
+static HWND focus = FIELD;
 static DWORD sequence = 1;
 static HOOKPROC hook, mouse;
 static DWORD hook_thread;
@@ -307,6 +309,8 @@ static void item(const char *name) {
         for (int i = 0; i < nlayouts; i++) if (layouts[i] == wanted) layout = wanted;
     }
     else if (strcmp(name, "password") == 0) password = 1;
+    /* The focus moves to a second field of the same window; it shows the same text. */
+    else if (strcmp(name, "focus") == 0) focus = SECOND_FIELD;
     else if (strcmp(name, "click") == 0 && mouse) {
         /* A left click in the field: WM_LBUTTONDOWN and WM_LBUTTONUP through the mouse hook. */
         struct { LONG x, y; DWORD data, flags, time; ULONG_PTR extra; } m = { 0 };
@@ -455,15 +459,17 @@ DWORD MsgWaitForMultipleObjects(DWORD count, const HANDLE *handles, BOOL all, DW
 }
 
 HWND GetForegroundWindow(void) { return WINDOW; }
+static int field(HWND window) { return window == FIELD || window == SECOND_FIELD; }
 DWORD GetWindowThreadProcessId(HWND window, DWORD *process) {
-    int ours = window == WINDOW || window == FIELD;
+    int ours = window == WINDOW || field(window);
     if (process) *process = ours ? (DWORD)getppid() : 0;
     return ours ? FIELD_THREAD : 0;
 }
 BOOL GetGUIThreadInfo(DWORD thread, GUITHREADINFO *info) {
     if (thread != FIELD_THREAD && thread != 0) return 0;
     info->flags = 0;
-    info->hwndActive = info->hwndFocus = info->hwndCaret = FIELD;
+    /* Read without the lock: a paste holds it until the program's clipboard has answered. */
+    info->hwndActive = info->hwndFocus = info->hwndCaret = focus;
     info->hwndCapture = info->hwndMenuOwner = info->hwndMoveSize = NULL;
     info->left = info->top = 0; info->right = 1; info->bottom = 16;
     return 1;
@@ -475,7 +481,7 @@ HKL GetKeyboardLayout(DWORD thread) {
     return r;
 }
 LRESULT SendMessageTimeout(HWND window, UINT message, WPARAM w, LPARAM l, UINT flags, UINT timeout, ULONG_PTR *result) {
-    if (window != WINDOW && window != FIELD) return 0;
+    if (window != WINDOW && !field(window)) return 0;
     pthread_mutex_lock(&mu);
     if (message == 0x50) for (int i = 0; i < nlayouts; i++) if (layouts[i] == (HKL)l) layout = (HKL)l;
     pthread_mutex_unlock(&mu);
@@ -486,7 +492,7 @@ LONG GetWindowLongW(HWND window, int index) {
     if (index != -16) return 0;
     if (window == WINDOW) return 0x14CF0000;
     pthread_mutex_lock(&mu);
-    LONG r = window == FIELD ? 0x50010080 | (password ? 0x20 : 0) : 0;
+    LONG r = field(window) ? 0x50010080 | (password ? 0x20 : 0) : 0;
     pthread_mutex_unlock(&mu);
     return r;
 }
@@ -498,7 +504,7 @@ UINT GetClipboardSequenceNumber(void) {
 }
 
 BOOL EnumWindows(WNDENUMPROC callback, LPARAM parameter) { callback(WINDOW, parameter); return 1; }
-BOOL IsWindowVisible(HWND window) { return window == WINDOW || window == FIELD; }
+BOOL IsWindowVisible(HWND window) { return window == WINDOW || field(window); }
 int GetWindowTextW(HWND window, WCHAR *buffer, int max) {
     static const char title[] = "Stand-in text field";
     if (max <= 0) return 0;

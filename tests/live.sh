@@ -28,12 +28,15 @@ run() {
     last="$root"
 }
 
-run correct-to-russian 'ghbdtn ' 'привет '
+MIXSWITCH_DEBUG=1 run correct-to-russian 'ghbdtn ' 'привет '
+if grep -q 'action=correct' "$last/debug.log" 2>/dev/null && ! grep -qE 'ghbdtn|привет' "$last/debug.log"; then echo "PASS  live debug log holds no word"
+else echo "FAIL  live debug log holds no word"; fi
 run correct-to-english '{layout ru}руддщ ' 'hello '
 run hotkey-current-word 'zzq{Pause}' 'яяй'
 run hotkey-undo 'ghbdtn {wait 1500}{Pause}' 'ghbdtn '
 if grep -qx ghbdtn "$last/userwords.txt" 2>/dev/null; then echo "PASS  live undo adds own word"; else echo "FAIL  live undo adds own word"; fi
 run click-ends-word 'zzq{click}{Pause}' 'zzq'
+run focus-moved 'zzq{focus}{Pause}' 'zzq'
 run selection 'ghbdtn{layout ru} руддщ{select 12}{Shift+Pause}' 'привет hello'
 run excluded-program 'ghbdtn ' 'ghbdtn ' 'exclusions.txt=bash.exe'
 run password-field '{password}ghbdtn ' 'ghbdtn '

@@ -124,15 +124,17 @@ namespace MixSwitch {
         private void Manual(ManualCommand command, UndoState last, InputContext context, bool caps) {
             if (command == ManualCommand.Selection) { executor.Selection(context, Safe); return; }
             if (command == ManualCommand.Undo) {
-                if (executor.Execute(last.Plan(engine), context, Safe, caps)) own.AddOnUndo(engine.LayoutFor(last.Original.Language).Read(last.Original.Keys));
+                if (TypedIn(last.Original, context) && executor.Execute(last.Plan(engine), context, Safe, caps)) own.AddOnUndo(engine.LayoutFor(last.Original.Language).Read(last.Original.Keys));
                 return;
             }
             Word word = tracker.Current();
-            if (word == null) return;
+            if (word == null || !TypedIn(word, context)) return;
             string target = word.Language == "ru" ? "en" : "ru";
             if (executor.Execute(CorrectionPlan.Create(word, engine.LayoutFor(target).Read(word.Keys), target, true), context, Safe, caps)) tracker.Reset();
         }
 
+        // A word acts only in the field it was typed in, as the tracker compares in Feed.
+        private static bool TypedIn(Word word, InputContext context) { return word.Window == context.Window.ToInt64() && word.Focus == context.Focus.ToInt64(); }
         private bool Safe() { return guard.Current() != null; }
         private void Disable() { enabled = false; }
         private static void RetryWait() { MessageWait.Pause(10); }
