@@ -100,6 +100,7 @@ namespace MixSwitch {
             Stroke[] caps = hello.Select(k => new Stroke(k.Key, true, true)).ToArray();
             Check("Caps Lock protects lowercase output", engine.En.Read(caps) == "ghbdtn" && !engine.Decide(caps, "en", 2, emptyOwn).Correct, "");
             Keeps("hello", "en"); Keeps("привет", "ru"); Keeps("hello.", "en"); Converts("руддщю", "ru", "hello."); Converts("ghbdtn!", "en", "привет!");
+            Check("selection converts a sign by its main key, not the keypad", TextConversion.Convert(engine, "црфе,") == "what?", "");
             foreach (string pair in new[] { " ", "\r", "\t", "/", "-", "1", "!" }) Check("boundary U+" + ((int)pair[0]).ToString("X4"), engine.IsBoundary(Encode(pair, "en")[0]), "");
             foreach (string pair in new[] { ".", ",", ";", "'", "[", "]", "`" }) Check("ambiguous key U+" + ((int)pair[0]).ToString("X4"), !engine.IsBoundary(Encode(pair, "en")[0]), "");
             Check("Russian noun forms", engine.Russian.Contains("дом") && engine.Russian.Contains("дома") && engine.Russian.Contains("домами"), "");

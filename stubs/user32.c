@@ -53,6 +53,9 @@ static const struct key { uint8_t vk, scan; uint16_t en[2], ru[2]; } keys[] = {
     {'C', 0x2E, {'c', 'C'}, {u'с', u'С'}}, {'V', 0x2F, {'v', 'V'}, {u'м', u'М'}}, {'B', 0x30, {'b', 'B'}, {u'и', u'И'}},
     {'N', 0x31, {'n', 'N'}, {u'т', u'Т'}}, {'M', 0x32, {'m', 'M'}, {u'ь', u'Ь'}}, {0xBC, 0x33, {',', '<'}, {u'б', u'Б'}},
     {0xBE, 0x34, {'.', '>'}, {u'ю', u'Ю'}}, {0xBF, 0x35, {'/', '?'}, {'.', ','}},
+    /* The numeric keypad's signs: the same with Shift; its decimal key types the Russian comma. */
+    {0x6A, 0x37, {'*', '*'}, {'*', '*'}}, {0x6B, 0x4E, {'+', '+'}, {'+', '+'}}, {0x6D, 0x4A, {'-', '-'}, {'-', '-'}},
+    {0x6E, 0x53, {'.', '.'}, {',', ','}},
 };
 static const struct other { uint8_t vk, scan, extended; uint16_t c; } others[] = {
     {VK_BACK, 0x0E, 0, '\b'}, {VK_TAB, 0x0F, 0, '\t'}, {VK_RETURN, 0x1C, 0, '\r'}, {VK_SPACE, 0x39, 0, ' '},
@@ -198,13 +201,14 @@ static void insert(const WCHAR *s, int n) {
     length += n;
     save();
 }
+static char copied[sizeof text / 2 * 3 + 1];
+static size_t copied_length;
 static void copy(void) {
     if (!selected) return;
-    static char utf8[sizeof text / 2 * 3 + 1];
-    size_t n = to_utf8(text + length - selected, selected, utf8);
+    copied_length = to_utf8(text + length - selected, selected, copied);
     FILE *p = popen("xclip -selection clipboard -i >/dev/null 2>&1", "w");
     if (!p) return;
-    fwrite(utf8, 1, n, p);
+    fwrite(copied, 1, copied_length, p);
     pclose(p);
     sequence++;
 }
@@ -212,12 +216,13 @@ static void paste(void) {
     static char utf8[sizeof text / 2 * 3 + 1];
     static WCHAR pasted[sizeof text / 2];
     size_t n = 0;
-    /* The program's new clipboard ownership may not have reached the X server yet: ask again shortly. */
+    /* The program's new clipboard ownership may not have reached the X server yet, which then
+       answers with nothing or with this stand-in's own copy: ask again shortly. */
     for (int tries = 0; tries < 10; tries++) {
         FILE *p = popen("timeout 2 xclip -selection clipboard -o 2>/dev/null", "r");
         if (!p) return;
         n = fread(utf8, 1, sizeof utf8 - 1, p);
-        if (pclose(p) == 0) break;
+        if (pclose(p) == 0 && (n != copied_length || memcmp(utf8, copied, n))) break;
         usleep(50000);
     }
     utf8[n] = 0;

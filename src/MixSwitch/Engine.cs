@@ -29,7 +29,7 @@ namespace MixSwitch {
                 if (c >= ' ' || c == '\r' || c == '\t') table[index] = c;
             }
             // Plain keys before shifted ones; the numeric keypad only where nothing else types the character.
-            foreach (int index in Enumerable.Range(0, table.Length).Where(i => (i & 2) == 0).OrderBy(i => i & 1).ThenBy(i => i >> 2 >= 0x60 && i >> 2 <= 0x6F))
+            foreach (int index in Enumerable.Range(0, table.Length).Where(i => (i & 2) == 0).OrderBy(i => i >> 2 >= 0x60 && i >> 2 <= 0x6F).ThenBy(i => i & 1))
                 if (table[index] != 0 && !strokes.ContainsKey(table[index])) strokes[table[index]] = new Stroke((byte)(index >> 2), (index & 1) != 0, false);
         }
         public char Read(Stroke stroke) { return table[stroke.Key * 4 + (stroke.Shift ? 1 : 0) + (stroke.Caps ? 2 : 0)]; }

@@ -134,7 +134,7 @@ internal sealed class KeyEvent {
     public Stroke Stroke { get { return new Stroke(Key, Shift, Caps); } }
 }
 internal static class InputPolicy {
-    public static readonly nuint Tag = new UIntPtr(5571893028466065441ul);
+    public static readonly nuint Tag = unchecked((nuint)5571893028466065441ul);
     public const int Interval = 5;
     public static bool Ignore(KeyEvent e, bool acceptInjected) { return e.Extra == Tag || (e.Injected && !acceptInjected); }
     public static bool Allowed(bool known, bool password, bool higherIntegrity, string language) { return known && !password && !higherIntegrity && (language == "ru" || language == "en"); }
