@@ -25,33 +25,33 @@ namespace MixSwitch {
 		}
 
 		public static void Run(Action<string, bool, string> check) {
-			check("004 ten stable unique sound ids", SoundCatalog.All.Length == 10 && SoundCatalog.All.Select(delegate(SoundDefinition sound) { return sound.Id; }).Distinct().Count() == 10
+			check("ten stable unique sound ids", SoundCatalog.All.Length == 10 && SoundCatalog.All.Select(delegate(SoundDefinition sound) { return sound.Id; }).Distinct().Count() == 10
 				&& SoundCatalog.All[0].Id == "click" && SoundCatalog.All.All(delegate(SoundDefinition sound) { return Regex.IsMatch(sound.Id, "^[a-z]+$"); }), "");
 			List<byte[]> waves = new List<byte[]>();
 			string old = L10n.Lang;
 			try {
 				foreach (SoundDefinition sound in SoundCatalog.All) {
 					L10n.Lang = "ru"; string ru = L10n.T(sound.Title); L10n.Lang = "en"; string en = L10n.T(sound.Title);
-					check("004 bilingual name " + sound.Id, !String.IsNullOrWhiteSpace(ru) && !String.IsNullOrWhiteSpace(en) && L10n.En.ContainsKey(sound.Title) && ru != en, "");
+					check("bilingual name " + sound.Id, !String.IsNullOrWhiteSpace(ru) && !String.IsNullOrWhiteSpace(en) && L10n.En.ContainsKey(sound.Title) && ru != en, "");
 					byte[] wave = SoundCatalog.BuildWave(sound.Id, 100);
 					waves.Add(wave);
 					short[] samples = Samples(wave), half = Samples(SoundCatalog.BuildWave(sound.Id, 50));
 					double milliseconds = samples.Length * 1000.0 / SoundCatalog.SampleRate;
-					check("004 PCM header " + sound.Id, Header(wave), "");
-					check("004 duration 40..150ms " + sound.Id, milliseconds >= 40 && milliseconds <= 150 && Math.Abs(milliseconds - sound.Milliseconds) < 0.03, "");
-					check("004 peak normalization and no clipping " + sound.Id, Math.Abs(Peak(samples) - 0.7 * short.MaxValue) <= 1 && samples.All(delegate(short value) { return value > short.MinValue && value < short.MaxValue; }), "");
-					check("004 smooth edges " + sound.Id, samples[0] == 0 && samples[samples.Length - 1] == 0
+					check("PCM header " + sound.Id, Header(wave), "");
+					check("duration 40..150ms " + sound.Id, milliseconds >= 40 && milliseconds <= 150 && Math.Abs(milliseconds - sound.Milliseconds) < 0.03, "");
+					check("peak normalization and no clipping " + sound.Id, Math.Abs(Peak(samples) - 0.7 * short.MaxValue) <= 1 && samples.All(delegate(short value) { return value > short.MinValue && value < short.MaxValue; }), "");
+					check("smooth edges " + sound.Id, samples[0] == 0 && samples[samples.Length - 1] == 0
 						&& Peak(samples.Take(44).ToArray()) < Peak(samples) * 0.30 && Peak(samples.Skip(samples.Length - 44).ToArray()) < Peak(samples) * 0.03, "");
-					check("004 zero volume " + sound.Id, Samples(SoundCatalog.BuildWave(sound.Id, 0)).All(delegate(short value) { return value == 0; }), "");
-					check("004 half volume scales every sample " + sound.Id, Math.Abs(Peak(half) * 2 - Peak(samples)) <= 2
+					check("zero volume " + sound.Id, Samples(SoundCatalog.BuildWave(sound.Id, 0)).All(delegate(short value) { return value == 0; }), "");
+					check("half volume scales every sample " + sound.Id, Math.Abs(Peak(half) * 2 - Peak(samples)) <= 2
 						&& samples.Select(delegate(short value, int i) { return Math.Abs(half[i] * 2 - value) <= 1; }).All(delegate(bool value) { return value; }), "");
-					check("004 deterministic synthesis " + sound.Id, wave.SequenceEqual(SoundCatalog.BuildWave(sound.Id, 100)), "");
+					check("deterministic synthesis " + sound.Id, wave.SequenceEqual(SoundCatalog.BuildWave(sound.Id, 100)), "");
 				}
 				for (int i = 0; i < waves.Count; i++)
-					for (int j = i + 1; j < waves.Count; j++) check("004 distinct wave " + SoundCatalog.All[i].Id + "/" + SoundCatalog.All[j].Id, !waves[i].SequenceEqual(waves[j]), "");
+					for (int j = i + 1; j < waves.Count; j++) check("distinct wave " + SoundCatalog.All[i].Id + "/" + SoundCatalog.All[j].Id, !waves[i].SequenceEqual(waves[j]), "");
 				foreach (string language in L10n.Languages) {
 					string body = HelpContent.Topics(language, "Pause").Single(delegate(HelpTopic topic) { return topic.Id == "settings"; }).Body;
-					check("004 sound help " + language, body.Contains("70") && body.Contains("100") && body.Contains(language == "ru" ? "Прослушать" : "Preview"), "");
+					check("sound help " + language, body.Contains("70") && body.Contains("100") && body.Contains(language == "ru" ? "Прослушать" : "Preview"), "");
 				}
 			} finally { L10n.Lang = old; }
 			SettingsTests(check); PlaybackTests(check);
@@ -61,26 +61,26 @@ namespace MixSwitch {
 			string temp = Path.Combine(Path.GetTempPath(), "MixSwitch-sound-tests-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(temp);
 			try {
 				string path = Path.Combine(temp, "settings.ini"); Settings loaded = Settings.LoadFrom(path);
-				check("004 missing file defaults", loaded.SoundName == "click" && loaded.SoundVolume == 70, "");
+				check("missing file defaults", loaded.SoundName == "click" && loaded.SoundVolume == 70, "");
 				File.WriteAllText(path, "Enabled=0\nSound=0\nHotkey=ScrollLock\nMinWordLength=4\nFirstRunDone=1\n");
 				Settings legacy = Settings.LoadFrom(path);
-				check("004 legacy file preserved", legacy.SoundName == "click" && legacy.SoundVolume == 70 && !legacy.Sound && !legacy.Enabled
+				check("legacy file preserved", legacy.SoundName == "click" && legacy.SoundVolume == 70 && !legacy.Sound && !legacy.Enabled
 					&& legacy.Hotkey == "ScrollLock" && legacy.MinWordLength == 4 && legacy.FirstRunDone, "");
 				string[] invalid = new string[] { "", "bad", "-1", "101", "2147483648", "50.5" };
 				for (int i = 0; i < invalid.Length; i++) {
 					File.WriteAllText(path, "SoundName=unknown\nSoundVolume=" + invalid[i] + "\n"); Settings fallback = Settings.LoadFrom(path);
-					check("004 invalid keys fall back " + invalid[i], fallback.SoundName == "click" && fallback.SoundVolume == 70, "");
+					check("invalid keys fall back " + invalid[i], fallback.SoundName == "click" && fallback.SoundVolume == 70, "");
 				}
 				foreach (SoundDefinition sound in SoundCatalog.All) foreach (int volume in new int[] { 0, 50, 70, 100 }) {
 					new Settings { SoundName = sound.Id, SoundVolume = volume }.SaveTo(path); Settings saved = Settings.LoadFrom(path);
-					check("004 sound settings roundtrip " + sound.Id + " " + volume, saved.SoundName == sound.Id && saved.SoundVolume == volume, "");
+					check("sound settings roundtrip " + sound.Id + " " + volume, saved.SoundName == sound.Id && saved.SoundVolume == volume, "");
 				}
 				new Settings { SoundName = "wrong", SoundVolume = -1 }.SaveTo(path);
-				check("004 invalid in-memory settings saved as defaults", File.ReadAllText(path).Contains("SoundName=click") && File.ReadAllText(path).Contains("SoundVolume=70"), "");
+				check("invalid in-memory settings saved as defaults", File.ReadAllText(path).Contains("SoundName=click") && File.ReadAllText(path).Contains("SoundVolume=70"), "");
 				File.WriteAllText(path, "SoundName=bell\nSoundVolume=50\nSoundName=wrong\nSoundVolume=wrong\n"); Settings duplicate = Settings.LoadFrom(path);
-				check("004 invalid duplicate resets defaults", duplicate.SoundName == "click" && duplicate.SoundVolume == 70, "");
+				check("invalid duplicate resets defaults", duplicate.SoundName == "click" && duplicate.SoundVolume == 70, "");
 				SoundCatalog.Dump(temp);
-				check("004 dump ten files at 70 percent", Directory.GetFiles(temp, "*.wav").Length == 10 && SoundCatalog.All.Select(delegate(SoundDefinition sound, int i) {
+				check("dump ten files at 70 percent", Directory.GetFiles(temp, "*.wav").Length == 10 && SoundCatalog.All.Select(delegate(SoundDefinition sound, int i) {
 					return File.ReadAllBytes(Path.Combine(temp, (i + 1).ToString("00") + "-" + sound.Id + ".wav")).SequenceEqual(SoundCatalog.BuildWave(sound.Id, 70));
 				}).All(delegate(bool value) { return value; }), "no playback");
 			} finally { Directory.Delete(temp, true); }
@@ -90,16 +90,16 @@ namespace MixSwitch {
 			using (SoundPlayback playback = new SoundPlayback(delegate(byte[] wave) {
 				Clip clip = new Clip(); clips.Add(clip); return clip;
 			})) {
-				playback.Play(); check("004 no lazy synthesis on Play", clips.Count == 0, "fake device");
+				playback.Play(); check("no lazy synthesis on Play", clips.Count == 0, "fake device");
 				playback.Configure("click", 70); playback.Play(); playback.Play(); playback.Configure("click", 70);
-				check("004 prepared clip reused", clips.Count == 1 && clips[0].Plays == 2, "fake device");
+				check("prepared clip reused", clips.Count == 1 && clips[0].Plays == 2, "fake device");
 				playback.Configure("bell", 50); playback.Play();
-				check("004 replacement retires old stream", clips[0].Disposed && !clips[1].Disposed && clips[1].Plays == 1 && !clips[0].PlayedAfterDispose, "fake device");
-				playback.Configure("bell", 0); playback.Play(); check("004 zero volume never calls device", clips[1].Disposed && clips[2].Plays == 0, "fake device");
+				check("replacement retires old stream", clips[0].Disposed && !clips[1].Disposed && clips[1].Plays == 1 && !clips[0].PlayedAfterDispose, "fake device");
+				playback.Configure("bell", 0); playback.Play(); check("zero volume never calls device", clips[1].Disposed && clips[2].Plays == 0, "fake device");
 				playback.Configure("drop", 100); clips[3].ThrowOnPlay = true; playback.Play();
-				check("004 device failure cannot interrupt correction", clips[3].Plays == 1, "fake device exception handled");
+				check("device failure cannot interrupt correction", clips[3].Plays == 1, "fake device exception handled");
 				playback.Dispose(); playback.Play(); playback.Configure("tick", 50);
-				check("004 dispose safe and final", clips.All(delegate(Clip clip) { return clip.Disposed && !clip.PlayedAfterDispose; }) && clips.Count == 4, "fake device");
+				check("dispose safe and final", clips.All(delegate(Clip clip) { return clip.Disposed && !clip.PlayedAfterDispose; }) && clips.Count == 4, "fake device");
 			}
 			using (ManualResetEvent playing = new ManualResetEvent(false)) {
 			Clip first = new Clip(), second = new Clip(); int loads = 0; Exception failure = null;
@@ -112,7 +112,7 @@ namespace MixSwitch {
 					});
 					playThread.Start(); bool started = playing.WaitOne(3000); changeThread.Start(); bool changed = entered.WaitOne(3000);
 					bool waited = !first.Disposed; release.Set(); bool finished = playThread.Join(3000) && changeThread.Join(3000);
-					check("004 change during playback safely retires clip", started && changed && waited && finished && failure == null
+					check("change during playback safely retires clip", started && changed && waited && finished && failure == null
 						&& first.Disposed && !first.PlayedAfterDispose && !second.Disposed, "fake device and two threads");
 				}
 			}
