@@ -15,8 +15,8 @@ namespace MixSwitch {
         public volatile int MinWordLength = 2;
         public bool Enabled = true, FirstRunDone;
         public bool Sound = true;
-        public string SoundName = "click";
-        public int SoundVolume = 70;
+        public string SoundName = SoundCatalog.DefaultName;
+        public int SoundVolume = SoundCatalog.DefaultVolume;
         public volatile string Hotkey = "Pause";
         static string FilePath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MixSwitch", "settings.ini"); } }
         public static Settings Load() { return LoadFrom(FilePath); }
@@ -26,7 +26,7 @@ namespace MixSwitch {
             foreach (string line in File.ReadAllLines(path, Encoding.UTF8)) { int i = line.IndexOf('='); if (i > 0) { string key = line.Substring(0, i).Trim(), v = line.Substring(i + 1).Trim(); if (key == "Enabled" && (v == "0" || v == "1")) settings.Enabled = v == "1";
                 if (key == "Sound" && (v == "0" || v == "1")) settings.Sound = v == "1";
                 if (key == "SoundName") settings.SoundName = SoundCatalog.NormalizeName(v);
-                if (key == "SoundVolume") settings.SoundVolume = Int32.TryParse(v, out int volume) ? SoundCatalog.NormalizeVolume(volume) : 70;
+                if (key == "SoundVolume") settings.SoundVolume = Int32.TryParse(v, out int volume) ? SoundCatalog.NormalizeVolume(volume) : SoundCatalog.DefaultVolume;
                 if (key == "Hotkey") settings.Hotkey = Hotkeys.Normalize(v);
                 if (key == "FirstRunDone") settings.FirstRunDone = v == "1"; }
                 if (i > 0 && line.Substring(0, i).Trim() == "MinWordLength" && int.TryParse(line.Substring(i + 1).Trim(), out int length) && length >= 2 && length <= 6) settings.MinWordLength = length; }
@@ -57,8 +57,8 @@ namespace MixSwitch {
         public static int Run(string directory) { return Run(directory, false); }
         public static int Run(string directory, bool tuneOnly) {
             log.Length = 0; checks = fails = 0; directory = Path.GetFullPath(directory); Directory.CreateDirectory(directory);
-            log.AppendLine("MixSwitch 0.2.0 headless selftest; " + DateTime.UtcNow.ToString("o"));
-            log.AppendLine("Margin=" + F(12) + "; rare<=" + F(1) + "; frequent>=" + F(50) + "; ratio>=" + F(100) + "; frequencies per million; exact target required.");
+            log.AppendLine("MixSwitch " + AppInfo.Version + " headless selftest; " + DateTime.UtcNow.ToString("o"));
+            log.AppendLine("Margin=" + F(Engine.Margin) + "; rare<=" + F(Engine.Rare) + "; frequent>=" + F(Engine.Frequent) + "; ratio>=" + F(Engine.Ratio) + "; frequencies per million; exact target required.");
             log.AppendLine("Wrong-layout recall excludes only protected-by-rule cases; ambiguous dictionary words stay in the denominator.");
             log.AppendLine("Public-domain and original handwritten fixtures only. No real user input is read or recorded.");
             try {

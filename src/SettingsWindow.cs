@@ -158,7 +158,7 @@ namespace MixSwitch
             CancelButton = close;
             footer.Controls.Add(close);
             footer.Controls.Add(ButtonFor("Справка", help));
-            footer.Controls.Add(new Label { Text = string.Format(L10n.T("Версия {0}"), "0.2.0"), AutoSize = true, Margin = new Padding(12, 8, 22, 0) });
+            footer.Controls.Add(new Label { Text = string.Format(L10n.T("Версия {0}"), AppInfo.Version), AutoSize = true, Margin = new Padding(12, 8, 22, 0) });
 
             Controls.Add(tabs);
             Controls.Add(footer);

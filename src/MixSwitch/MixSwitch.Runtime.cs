@@ -150,7 +150,7 @@ internal sealed class WordTracker {
     public int Count { get { return keys.Count; } }
     public WordTracker(Engine engine) { this.engine = engine; }
     public void Reset() { keys.Clear(); Last = null; protectedToken = false; }
-    public static bool Modifier(byte key) { return key == 16 || key == 17 || key == 18 || key == 20 || (key >= 160 && key <= 165) || key == 91 || key == 92; }
+    public static bool Modifier(byte key) { return key == (byte)VK.SHIFT || key == (byte)VK.CONTROL || key == (byte)VK.MENU || key == (byte)VK.CAPITAL || (key >= (byte)VK.LSHIFT && key <= (byte)VK.RMENU) || key == (byte)VK.LWIN || key == (byte)VK.RWIN; }
     public static bool Navigation(byte key) { return (key >= 33 && key <= 40) || key == 46 || key == 27 || key == 45; }
     public Word Current() { return keys.Count == 0 ? Last : new Word { Keys = keys.ToArray(), Language = language, Window = window, Focus = focus, Suffix = "" }; }
     public Word Feed(KeyEvent e, long newWindow, long newFocus, string newLanguage) {
@@ -158,8 +158,8 @@ internal sealed class WordTracker {
         window = newWindow; focus = newFocus; language = newLanguage;
         if (!e.Down) return null;
         if (e.Ctrl || e.Alt || e.Win || Navigation(e.Key)) { Reset(); return null; }
-        if (Modifier(e.Key) || e.Key == 19) return null;
-        if (e.Key == 8) { Last = null; if (keys.Count == 0) Reset(); else keys.RemoveAt(keys.Count - 1); return null; }
+        if (Modifier(e.Key) || e.Key == (byte)VK.PAUSE) return null;
+        if (e.Key == (byte)VK.BACK) { Last = null; if (keys.Count == 0) Reset(); else keys.RemoveAt(keys.Count - 1); return null; }
         char c = engine.LayoutFor(language).Read(e.Stroke);
         bool boundary = e.Key == 32 || e.Key == 13 || e.Key == 9;
         bool tokenChar = char.IsDigit(c) || c == '@' || c == '_' || c == ':' || c == '/' || c == '\\';
@@ -176,7 +176,7 @@ internal sealed class WordTracker {
 }
 internal sealed class CorrectionPlan {
     public int Backspaces; public string Text, Suffix, Language;
-    public int LanguageId { get { return Language == "ru" ? 0x0419 : 0x0409; } }
+    public int LanguageId { get { return Language == "ru" ? Native.RU_LAYOUT : Native.EN_LAYOUT; } }
     public static CorrectionPlan Create(Word word, string text, string language, bool delimiterPresent) {
         if (delimiterPresent && !word.CanRevise) return null;
         return new CorrectionPlan { Backspaces = word.Keys.Length + (delimiterPresent ? word.Suffix.Length : 0), Text = text, Suffix = word.Suffix, Language = language };
