@@ -101,8 +101,8 @@ namespace MixSwitch {
             Check("Caps Lock protects lowercase output", engine.En.Read(caps) == "ghbdtn" && !engine.Decide(caps, "en", 2, emptyOwn).Correct, "");
             Keeps("hello", "en"); Keeps("привет", "ru"); Keeps("hello.", "en"); Converts("руддщю", "ru", "hello."); Converts("ghbdtn!", "en", "привет!");
             Check("selection converts a sign by its main key, not the keypad", TextConversion.Convert(engine, "црфе,") == "what?", "");
-            foreach (string pair in new[] { " ", "\r", "\t", "/", "-", "1", "!" }) Check("boundary U+" + ((int)pair[0]).ToString("X4"), engine.IsBoundary(Encode(pair, "en")[0]), "");
-            foreach (string pair in new[] { ".", ",", ";", "'", "[", "]", "`" }) Check("ambiguous key U+" + ((int)pair[0]).ToString("X4"), !engine.IsBoundary(Encode(pair, "en")[0]), "");
+            foreach (string key in new[] { " ", "\r", "\t", "/", "-", "1", "!" }) Check("boundary U+" + ((int)key[0]).ToString("X4"), engine.IsBoundary(Encode(key, "en")[0]), "");
+            foreach (string key in new[] { ".", ",", ";", "'", "[", "]", "`" }) Check("ambiguous key U+" + ((int)key[0]).ToString("X4"), !engine.IsBoundary(Encode(key, "en")[0]), "");
             Check("Russian noun forms", engine.Russian.Contains("дом") && engine.Russian.Contains("дома") && engine.Russian.Contains("домами"), "");
             Check("Russian verb forms", engine.Russian.Contains("читать") && engine.Russian.Contains("читаешь") && engine.Russian.Contains("читали"), "");
             Check("English affixes and cross product", engine.English.Contains("walked") && engine.English.Contains("walking") && engine.English.Contains("unhappily"), "");

@@ -103,11 +103,11 @@ namespace MixSwitch
             for (int index = 0; index < scenarios.Length; index++)
             {
                 string scenario = scenarios[index];
-                Func<string, string> convertCommand = new Func<string, string>(delegate(string selected)
+                Func<string, string> convertCommand = delegate(string selected)
                 {
                     if (scenario == "convert exception") throw new InvalidOperationException();
                     return TextConversion.Convert(engine, selected);
-                });
+                };
                 ClipboardFixture clipboard = new ClipboardFixture(scenario);
                 List<string> steps = new List<string>();
                 time = 0;

@@ -394,10 +394,10 @@ static class TypingTests {
   word = tracker.Current();
   // Pause accepts an uncertain last word; the already delivered Space is
   // deleted and retyped.
-  var semanticManual = CorrectionPlan.Create(
+  var uncertainPlan = CorrectionPlan.Create(
     word, engine.Ru.Read(word.Keys), "ru", true);
-  check("Pause manual uncertain last word", semanticManual.Text == "яяй" &&
-        semanticManual.Suffix == " " && semanticManual.Backspaces == 4, "");
+  check("Pause manual uncertain last word", uncertainPlan.Text == "яяй" &&
+        uncertainPlan.Suffix == " " && uncertainPlan.Backspaces == 4, "");
   tracker.Reset();
   Type(engine, tracker, "zzq", "en");
   word = tracker.Current();

@@ -147,7 +147,7 @@ namespace MixSwitch {
    public Action OnWait;
    public Recorder(){
     Layout=new LayoutDelivery(()=>(long)Time,delay=>Pause(delay));
-    Delivery=new InputDelivery(()=>Time,new Action<double>(Pause),input=>{
+    Delivery=new InputDelivery(()=>Time,Pause,input=>{
      Attempts++;
      if(Reject||Attempts==RejectAttempt)throw new System.InvalidOperationException();
      Times.Add(Time);Events.Add(input);Time+=CallDuration;

@@ -105,7 +105,7 @@ namespace MixSwitch {
 			Clip first = new Clip(), second = new Clip(); int loads = 0; Exception failure = null;
 			using (ManualResetEvent entered = new ManualResetEvent(false), release = new ManualResetEvent(false)) {
 				ThreadStart enter = delegate { playing.Set(); if (!release.WaitOne(3000)) throw new InvalidOperationException(); };
-				using (SoundPlayback playback = new SoundPlayback(delegate(byte[] wave) { return (++loads) == 1 ? (IPreparedSound)first : second; })) {
+				using (SoundPlayback playback = new SoundPlayback(delegate(byte[] wave) { return ++loads == 1 ? first : second; })) {
 					playback.Configure("click", 70); first.OnPlay = delegate { enter(); };
 					Thread playThread = new Thread(playback.Play), changeThread = new Thread(delegate() {
 						entered.Set(); try { playback.Configure("bell", 70); } catch (Exception exception) { failure = exception; }
